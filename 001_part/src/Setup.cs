@@ -237,8 +237,3 @@ internal static class BuildMetadata
 {
     public const string Version = "1.0.38";
 }
-
-internal static class PackageMetadata
-{
-    public const string MsiSha256 = "dd9f6f0928f43469b6f6d20e1feedb2f5dcdbf98813ea29b69a15a293036538e";
-}
