@@ -1,5 +1,6 @@
 /* Stand-in for Windows' kernel32.dll: the two calls that the launcher makes, over dlopen and dlsym.
-   Built by Setup's build as stubs/bin/kernel32.dll, found through LD_LIBRARY_PATH. */
+   Built by Setup's build as stubs/bin/kernel32.dll. Mono's own config maps kernel32 to mono itself,
+   so the library is reached through LD_PRELOAD. */
 #include <dlfcn.h>
 #include <errno.h>
 #include "utf16.h"
