@@ -176,9 +176,9 @@ internal class Setup : Form
             string install = "/i " + Quote(msi) + " /passive /norestart /L*V " + Quote(log);
             int result = Run(msiexec, install);
             // Windows Installer returns 1638 when another version of the product is already
-            // installed, so the retry reinstalls every feature with REINSTALLMODE=amus to
-            // overwrite the files that are there.
-            if (result == 1638) result = Run(msiexec, install + " REINSTALL=ALL REINSTALLMODE=amus");
+            // installed, so the retry reinstalls every feature with REINSTALLMODE=vamus: v runs
+            // from the new package and re-caches it, and amus overwrites the files that are there.
+            if (result == 1638) result = Run(msiexec, install + " REINSTALL=ALL REINSTALLMODE=vamus");
             // 3010 means success with a reboot pending; /norestart leaves that reboot to the user.
             if (result != 0 && result != 3010) throw new Exception("Windows Installer çıkış kodu: " + result + ". Ayrıntılı günlük: " + log);
             string cli = Path.Combine(InstallDir, @"tools\camera_simulator\simulator.py");
