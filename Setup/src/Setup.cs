@@ -31,7 +31,7 @@ internal class Setup : Form
 
     Setup()
     {
-        Text = "LorbeRio CCTV Simulatörü Kurulumu";
+        Text = Product + " Kurulumu";
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(585, 310);
@@ -45,7 +45,7 @@ internal class Setup : Form
         logo.Image = Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("logo"));
         Controls.Add(logo);
         Caption("CCTV Simulation", 148, 19, 420, 16);
-        Caption("Sürüm 1.0.38", 150, 51, 350, 9);
+        Caption("Sürüm " + BuildMetadata.Version, 150, 51, 350, 9);
         Caption("Firma adı", 28, 91, 510, 10);
         Caption("E-posta adresi", 28, 161, 510, 10);
         company.SetBounds(28, 120, 526, 31);
@@ -71,8 +71,7 @@ internal class Setup : Form
     {
         // Once installation has succeeded, the same button launches the simulator instead.
         if (finished) { Process.Start(Path.Combine(InstallDir, "LorbeRio Simulator.exe")); Close(); return; }
-        string firm = "", address = "";
-        firm = company.Text.Trim(); address = email.Text.Trim();
+        string firm = company.Text.Trim(), address = email.Text.Trim();
         try
         {
             if (firm.Length < 2 || firm.Length > 160 || address.Length > 254 || new MailAddress(address).Address != address || !Regex.IsMatch(address, @"^[^\s@<>]+@[^\s@<>]+\.[^\s@<>]+$")) throw new FormatException();
@@ -82,8 +81,7 @@ internal class Setup : Form
         state.Text = "CCTV Simulation kuruluyor…";
         try
         {
-            Action work = delegate { Install(firm, address); };
-            await Task.Run(work);
+            await Task.Run(delegate { Install(firm, address); });
             finished = true; install.Text = "Simülatörü aç"; state.Text = "Kurulum tamamlandı.";
         }
         catch (Exception ex)
