@@ -62,18 +62,18 @@ internal static class Launcher
             IntPtr argv = Marshal.AllocHGlobal((pythonArguments.Length + 1) * IntPtr.Size);
             // Entries start as zero, so if an allocation throws, the cleanup frees only the
             // strings already made.
-            IntPtr[] managed = new IntPtr[pythonArguments.Length];
+            IntPtr[] nativeArguments = new IntPtr[pythonArguments.Length];
             try
             {
                 for (int index = 0; index < pythonArguments.Length; index++)
                 {
-                    managed[index] = Marshal.StringToHGlobalUni(pythonArguments[index]);
-                    Marshal.WriteIntPtr(argv, index * IntPtr.Size, managed[index]);
+                    nativeArguments[index] = Marshal.StringToHGlobalUni(pythonArguments[index]);
+                    Marshal.WriteIntPtr(argv, index * IntPtr.Size, nativeArguments[index]);
                 }
                 Marshal.WriteIntPtr(argv, pythonArguments.Length * IntPtr.Size, IntPtr.Zero);
 
                 Function<Configure>(library, "Py_SetPythonHome")(homeText);
-                Function<Configure>(library, "Py_SetProgramName")(managed[0]);
+                Function<Configure>(library, "Py_SetProgramName")(nativeArguments[0]);
                 // Python home and program name must be set before Py_Main starts the interpreter.
                 // Py_Main's return value becomes the process exit code.
                 return Function<Interpreter>(library, "Py_Main")(pythonArguments.Length, argv);
@@ -82,7 +82,7 @@ internal static class Launcher
             {
                 // The strings are freed only after Py_Main returns, because the interpreter keeps
                 // using them while it runs.
-                foreach (IntPtr memory in managed) { if (memory != IntPtr.Zero) { Marshal.FreeHGlobal(memory); } }
+                foreach (IntPtr memory in nativeArguments) { if (memory != IntPtr.Zero) { Marshal.FreeHGlobal(memory); } }
                 Marshal.FreeHGlobal(argv);
                 Marshal.FreeHGlobal(homeText);
             }
